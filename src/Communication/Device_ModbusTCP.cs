@@ -23,6 +23,7 @@ namespace Zallevia.Communication {
             // Default of 1000 ms; the search ends only after one full timeout passes with no
             // reply, so each search takes at least this long.
             this.SearchDeviceinNetTimeout = 1000;
+            this.SearchDeviceinNetAddress = IPAddress.Broadcast;
         }
 
 
@@ -42,6 +43,11 @@ namespace Zallevia.Communication {
         public int SearchDeviceinNetTimeout;
 
         /// <summary>
+        /// Address the search request is sent to, the broadcast address by default.
+        /// </summary>
+        public IPAddress SearchDeviceinNetAddress;
+
+        /// <summary>
         /// Search the VAEM-API modules in network.
         /// </summary>
         /// <param name="sHeader">Characters string which sent to modules. The VAEM-API modules recognize this header and reply with requested values.</param>
@@ -59,9 +65,9 @@ namespace Zallevia.Communication {
 
             // Setup the timeout for UdpClient object. It decides the time to find the VAEM-API in network.
             UdpClient client = new UdpClient(61852);
-            // Requests go to the broadcast address on port 7508, so only modules in the local
-            // broadcast domain can answer.
-            IPEndPoint RemoteEndPoint = new IPEndPoint(IPAddress.Broadcast, 7508);
+            // Requests go to SearchDeviceinNetAddress on port 7508; with the broadcast address only
+            // modules in the local broadcast domain can answer.
+            IPEndPoint RemoteEndPoint = new IPEndPoint(SearchDeviceinNetAddress, 7508);
             client.Client.ReceiveTimeout = SearchDeviceinNetTimeout;
 
             // Generation of telegram
@@ -132,8 +138,6 @@ namespace Zallevia.Communication {
             // Connects asynchronously so that the wait below can cap the attempt at 2 seconds
             // instead of the system connect timeout.
             IAsyncResult ar = myTcpClient.BeginConnect(ip, port, null, null);
-            // Kept in its own variable so the finally block can close the handle on every path.
-            System.Threading.WaitHandle wh = ar.AsyncWaitHandle;
             
             try {
                 // A false result means no connection within 2 s. The TimeoutException is caught
@@ -164,10 +168,6 @@ namespace Zallevia.Communication {
                 // myStream keeps its value from an earlier connection.
                 myTcpClient.Close();
                 throw new Exception("Failed to connect via ethernet. " + e.Message);
-            }
-            finally {
-                // Closes the wait handle of the async result on success and on failure.
-                wh.Close();
             }
         }
 
