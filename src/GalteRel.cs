@@ -92,18 +92,18 @@ namespace Zallevia
                  
             /// <summary>
             /// Each setter is a read-modify-write: it reads the current byte from the device,
-            /// changes one bit and writes the whole byte back. Two callers setting different valves
-            /// at the same time can overwrite each other's change, because the read is outside the
-            /// lock. Valve n maps to bit n-1, so Valve5 uses mask 16.
+            /// changes one bit and writes the whole byte back, all under Device_RS232._syncRoot, so
+            /// two callers setting different valves at the same time keep both changes. Valve n
+            /// maps to bit n-1, so Valve5 uses mask 16.
             /// </summary>
-            public bool Bit00_Valve1  { get { return ((byte)ConnectedValves & 1)>0;} set { if (value == true)ConnectedValves |= Zallevia.ConnectedValves.Bit00_V1; else ConnectedValves &= ~Zallevia.ConnectedValves.Bit00_V1;} }
-            public bool Bit01_Valve2  { get { return ((byte)ConnectedValves & 2)>0;} set { if (value == true)ConnectedValves |= Zallevia.ConnectedValves.Bit01_V2; else ConnectedValves &= ~Zallevia.ConnectedValves.Bit01_V2;} }
-            public bool Bit02_Valve3  { get { return ((byte)ConnectedValves & 4)>0;} set { if (value == true)ConnectedValves |= Zallevia.ConnectedValves.Bit02_V3; else ConnectedValves &= ~Zallevia.ConnectedValves.Bit02_V3;} }
-            public bool Bit03_Valve4  { get { return ((byte)ConnectedValves & 8)>0;} set { if (value == true)ConnectedValves |= Zallevia.ConnectedValves.Bit03_V4; else ConnectedValves &= ~Zallevia.ConnectedValves.Bit03_V4;} }
-            public bool Bit04_Valve5  { get { return ((byte)ConnectedValves &16)>0;} set { if (value == true)ConnectedValves |= Zallevia.ConnectedValves.Bit04_V5; else ConnectedValves &= ~Zallevia.ConnectedValves.Bit04_V5;} }
-            public bool Bit05_Valve6  { get { return ((byte)ConnectedValves &32)>0;} set { if (value == true)ConnectedValves |= Zallevia.ConnectedValves.Bit05_V6; else ConnectedValves &= ~Zallevia.ConnectedValves.Bit05_V6;} }
-            public bool Bit06_Valve7  { get { return ((byte)ConnectedValves &64)>0;} set { if (value == true)ConnectedValves |= Zallevia.ConnectedValves.Bit06_V7; else ConnectedValves &= ~Zallevia.ConnectedValves.Bit06_V7;} }
-            public bool Bit07_Valve8  { get { return ((byte)ConnectedValves &128)>0;} set { if (value == true)ConnectedValves |= Zallevia.ConnectedValves.Bit07_V8; else ConnectedValves &= ~Zallevia.ConnectedValves.Bit07_V8;} }
+            public bool Bit00_Valve1  { get { return ((byte)ConnectedValves & 1)>0;} set { lock (Communication.Device_RS232._syncRoot) { if (value == true)ConnectedValves |= Zallevia.ConnectedValves.Bit00_V1; else ConnectedValves &= ~Zallevia.ConnectedValves.Bit00_V1;} } }
+            public bool Bit01_Valve2  { get { return ((byte)ConnectedValves & 2)>0;} set { lock (Communication.Device_RS232._syncRoot) { if (value == true)ConnectedValves |= Zallevia.ConnectedValves.Bit01_V2; else ConnectedValves &= ~Zallevia.ConnectedValves.Bit01_V2;} } }
+            public bool Bit02_Valve3  { get { return ((byte)ConnectedValves & 4)>0;} set { lock (Communication.Device_RS232._syncRoot) { if (value == true)ConnectedValves |= Zallevia.ConnectedValves.Bit02_V3; else ConnectedValves &= ~Zallevia.ConnectedValves.Bit02_V3;} } }
+            public bool Bit03_Valve4  { get { return ((byte)ConnectedValves & 8)>0;} set { lock (Communication.Device_RS232._syncRoot) { if (value == true)ConnectedValves |= Zallevia.ConnectedValves.Bit03_V4; else ConnectedValves &= ~Zallevia.ConnectedValves.Bit03_V4;} } }
+            public bool Bit04_Valve5  { get { return ((byte)ConnectedValves &16)>0;} set { lock (Communication.Device_RS232._syncRoot) { if (value == true)ConnectedValves |= Zallevia.ConnectedValves.Bit04_V5; else ConnectedValves &= ~Zallevia.ConnectedValves.Bit04_V5;} } }
+            public bool Bit05_Valve6  { get { return ((byte)ConnectedValves &32)>0;} set { lock (Communication.Device_RS232._syncRoot) { if (value == true)ConnectedValves |= Zallevia.ConnectedValves.Bit05_V6; else ConnectedValves &= ~Zallevia.ConnectedValves.Bit05_V6;} } }
+            public bool Bit06_Valve7  { get { return ((byte)ConnectedValves &64)>0;} set { lock (Communication.Device_RS232._syncRoot) { if (value == true)ConnectedValves |= Zallevia.ConnectedValves.Bit06_V7; else ConnectedValves &= ~Zallevia.ConnectedValves.Bit06_V7;} } }
+            public bool Bit07_Valve8  { get { return ((byte)ConnectedValves &128)>0;} set { lock (Communication.Device_RS232._syncRoot) { if (value == true)ConnectedValves |= Zallevia.ConnectedValves.Bit07_V8; else ConnectedValves &= ~Zallevia.ConnectedValves.Bit07_V8;} } }
 
             private ConnectedValves _ConnectedValves;
             /// <summary>
@@ -156,17 +156,17 @@ namespace Zallevia
 
             /// <summary>
             /// Like the valve bits, changing one control bit reads the whole 16-bit control word
-            /// and writes it back, so each bit change costs one read and one write plus the 10 ms
-            /// wait.
+            /// and writes it back under the same lock, so each bit change costs one read and one
+            /// write plus the 10 ms wait.
             /// </summary>
-            public bool Bit00_Start  { get { return (ControlWordBits & Zallevia.ControlWordBits.Bit00_Start) != 0;}  set { if (value == true) ControlWordBits |= Zallevia.ControlWordBits.Bit00_Start; else ControlWordBits &= (~Zallevia.ControlWordBits.Bit00_Start);} }
+            public bool Bit00_Start  { get { return (ControlWordBits & Zallevia.ControlWordBits.Bit00_Start) != 0;}  set { lock (Communication.Device_RS232._syncRoot) { if (value == true) ControlWordBits |= Zallevia.ControlWordBits.Bit00_Start; else ControlWordBits &= (~Zallevia.ControlWordBits.Bit00_Start);} } }
             /// <summary>
             /// The reserved control bits have setters that do nothing and no getter, so assigning
             /// them never reaches the device.
             /// </summary>
             public bool Bit01_Reserved { set {} }
-            public bool Bit02_Stop  { get { return (ControlWordBits & Zallevia.ControlWordBits.Bit02_Stop) != 0;}  set { if (value == true) ControlWordBits |= Zallevia.ControlWordBits.Bit02_Stop; else ControlWordBits &= (~Zallevia.ControlWordBits.Bit02_Stop);} }
-            public bool Bit03_Reset  { get { return (ControlWordBits & Zallevia.ControlWordBits.Bit03_Reset) != 0;}  set { if (value == true) ControlWordBits |= Zallevia.ControlWordBits.Bit03_Reset; else ControlWordBits &= (~Zallevia.ControlWordBits.Bit03_Reset);} }
+            public bool Bit02_Stop  { get { return (ControlWordBits & Zallevia.ControlWordBits.Bit02_Stop) != 0;}  set { lock (Communication.Device_RS232._syncRoot) { if (value == true) ControlWordBits |= Zallevia.ControlWordBits.Bit02_Stop; else ControlWordBits &= (~Zallevia.ControlWordBits.Bit02_Stop);} } }
+            public bool Bit03_Reset  { get { return (ControlWordBits & Zallevia.ControlWordBits.Bit03_Reset) != 0;}  set { lock (Communication.Device_RS232._syncRoot) { if (value == true) ControlWordBits |= Zallevia.ControlWordBits.Bit03_Reset; else ControlWordBits &= (~Zallevia.ControlWordBits.Bit03_Reset);} } }
             public bool Bit04_Reserved { set { } }
             public bool Bit05_Reserved { set { } }
             public bool Bit06_Reserved { set { } }

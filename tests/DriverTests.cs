@@ -1,6 +1,7 @@
 using System;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading.Tasks;
 using Stubs;
 using Xunit;
 using Zallevia;
@@ -184,6 +185,36 @@ namespace Zallevia.Tests {
             device.FvReadInputRegisters0x04(0, 7, out byte[] registers);
             // Write, 32 bit, index 0x0007, subindex 6, no error, then the value big-endian.
             Assert.Equal(new byte[] { 0x01, 0x03, 0x00, 0x07, 0x06, 0x00, 0, 0, 0, 0, 0x11, 0x22, 0x33, 0x44 }, registers);
+        }
+
+        /// <summary>
+        /// A module that takes one request of requestLength bytes and then closes the connection.
+        /// </summary>
+        static Device_ModbusTCP ConnectToAModuleThatCloses(int requestLength) {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            Task.Run(() => {
+                using TcpClient module = listener.AcceptTcpClient();
+                listener.Stop();
+                var request = new byte[requestLength];
+                for (int read = 0; read < requestLength; ) read += module.GetStream().Read(request, read, requestLength - read);
+            });
+            var device = new Device_ModbusTCP();
+            device.Connect(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
+            return device;
+        }
+
+        [Theory, InlineData(0x17), InlineData(0x04)]
+        public void ExchangeFailsWhenTheModuleClosesTheConnection(int function) {
+            var device = ConnectToAModuleThatCloses(function == 0x17 ? 31 : 12);
+            var exchange = Task.Run(() => {
+                if (function == 0x17) device.GetValueUint08(0x09, 0);
+                else device.FvReadInputRegisters0x04(0, 7, out _);
+            });
+
+            Assert.Equal(0, Task.WaitAny(new[] { exchange }, 5000));
+            Assert.NotNull(exchange.Exception);
+            Assert.False(device.IsConnected);
         }
 
         [Theory, MemberData(nameof(Devices))]

@@ -53,9 +53,8 @@ namespace Zallevia.Communication {
         /// <param name="sHeader">Characters string which sent to modules. The VAEM-API modules recognize this header and reply with requested values.</param>
         /// <returns>The list of the information of the VAEM-API in the Netwok</returns>
         public List<DeviceInNet> SearchDeviceInNetwork(string sHeader) {
-            // Search replies are expected to carry the connection information from offset 32, so a
-            // reply shorter than 32 plus the structure size makes the copy throw, and that ends
-            // the search.
+            // Search replies are expected to carry the connection information from offset 32; a
+            // datagram shorter than 32 plus the structure size is skipped.
             Byte[] receivedata;
             // The telegram is always 255 bytes. Bytes not set below stay 0, because a new array
             // starts zeroed.
@@ -64,7 +63,7 @@ namespace Zallevia.Communication {
             List<DeviceInNet> DevicesInNet = new List<DeviceInNet>();
 
             // Setup the timeout for UdpClient object. It decides the time to find the VAEM-API in network.
-            UdpClient client = new UdpClient(61852);
+            using UdpClient client = new UdpClient(61852);
             // Requests go to SearchDeviceinNetAddress on port 7508; with the broadcast address only
             // modules in the local broadcast domain can answer.
             IPEndPoint RemoteEndPoint = new IPEndPoint(SearchDeviceinNetAddress, 7508);
@@ -92,9 +91,9 @@ namespace Zallevia.Communication {
                     // Blocks until a datagram arrives or the receive timeout passes. A timeout
                     // throws, and that is the normal way the loop ends.
                     receivedata = client.Receive(ref iep);
-                    // Datagrams without the reply marker are skipped, including the request's own
-                    // broadcast echo if it is received.
-                    if (receivedata[13] == 0x90) {   //  响应字节帧
+                    // Datagrams without the reply marker or too short are skipped, including the
+                    // request's own broadcast echo if it is received.
+                    if (receivedata.Length >= 32 + Marshal.SizeOf(aNewDevice.ConnectionInfo) && receivedata[13] == 0x90) {   //  响应字节帧
 
                         // Get the MAC address
                         for (int i = 0; i < 8; i++) aNewDevice.MACaddress = (aNewDevice.MACaddress << 8) + receivedata[25 - i];   // Get the device MAC address
@@ -107,8 +106,6 @@ namespace Zallevia.Communication {
                         // information sits in the reply.
                         Marshal.Copy(receivedata, 32, ptr, size);                  // Copy the data from connection info bytes to the allocated memory.
                         aNewDevice.ConnectionInfo = (DeviceInNet.StructOfConnectionInfo)Marshal.PtrToStructure(ptr, typeof(DeviceInNet.StructOfConnectionInfo));    // Convert the memory to the Structure
-                        // Freed on the success path only. If the copy or the conversion throws,
-                        // the catch ends the search.
                         Marshal.FreeHGlobal(ptr);                                  // Free the memory
                         // Replies are added in arrival order, and nothing removes duplicates; a
                         // module that answers twice appears twice.
@@ -116,13 +113,14 @@ namespace Zallevia.Communication {
                     }
                 }
                 catch {
-                    // Any exception ends the search, a malformed reply as well as the timeout, and
-                    // the devices found so far are returned.
+                    // The timeout, or any other receive error, ends the search, and the devices
+                    // found so far are returned.
                     break;
                 }
             }
 
-            // Releases port 61852 so the next search can bind it.
+            // Releases port 61852 so the next search can bind it; the using releases it when the
+            // method throws.
             client.Close();
             return DevicesInNet;
         }
@@ -133,6 +131,8 @@ namespace Zallevia.Communication {
         /// <param name="ip">IP address of module.</param>
         /// <param name="port">Port number.</param>
         public void Connect(IPAddress ip, int port) {
+            // An earlier client and its stream are closed before they are replaced.
+            myTcpClient.Close();
             // Setup the timeout value.
             myTcpClient = new TcpClient();
             // Connects asynchronously so that the wait below can cap the attempt at 2 seconds
@@ -164,9 +164,10 @@ namespace Zallevia.Communication {
                 IsConnected = myTcpClient.Connected;
             }
             catch(Exception e) {
-                // The client is closed on any failure, so a failed Connect leaves no open socket.
-                // myStream keeps its value from an earlier connection.
+                // The client is closed on any failure, so a failed Connect leaves no open socket
+                // and IsConnected false. myStream keeps the closed stream of an earlier connection.
                 myTcpClient.Close();
+                IsConnected = false;
                 throw new Exception("Failed to connect via ethernet. " + e.Message);
             }
         }
@@ -175,11 +176,11 @@ namespace Zallevia.Communication {
         /// Terminate the conection to the VAEM-API module.
         /// </summary>
         public void Disconnect() {
-            // The client is closed before the stream. This throws if Connect never succeeded,
-            // because myStream is then still null.
+            // The client is closed before the stream. myStream is still null if Connect never
+            // succeeded.
             myTcpClient.Close();
-            myStream.Close();
-            myStream.Dispose();
+            myStream?.Close();
+            myStream?.Dispose();
             IsConnected = false;
         }
 
@@ -324,7 +325,10 @@ namespace Zallevia.Communication {
                 while (iInLength < uiResponseMinSize) {
                     // One Read may return fewer bytes than asked for, so reading repeats until at
                     // least 7 bytes are in the buffer.
-                    iInLength += myStream.Read(cInBuffer, iInLength, cInBuffer.Length - iInLength);
+                    int iReadLength = myStream.Read(cInBuffer, iInLength, cInBuffer.Length - iInLength);
+                    // 0 bytes: the module closed the connection, or the frame is longer than the buffer.
+                    if (iReadLength == 0) throw new Exception("Modbus TCP connection closed or frame too long!");
+                    iInLength += iReadLength;
                 }
             }
             catch (System.Exception ex) {
@@ -340,7 +344,10 @@ namespace Zallevia.Communication {
             try {
                 // Reads until the whole frame announced by the length field is in the buffer.
                 while (iInLength < usProtocolDataUnitInLength) {
-                    iInLength += myStream.Read(cInBuffer, iInLength, cInBuffer.Length - iInLength);
+                    int iReadLength = myStream.Read(cInBuffer, iInLength, cInBuffer.Length - iInLength);
+                    // 0 bytes: the module closed the connection, or the frame is longer than the buffer.
+                    if (iReadLength == 0) throw new Exception("Modbus TCP connection closed or frame too long!");
+                    iInLength += iReadLength;
                 }
             }
             catch (System.Exception ex) {
@@ -447,7 +454,10 @@ namespace Zallevia.Communication {
 
             try {
                 while (iInLength < uiResponseMinSize) {
-                    iInLength += myStream.Read(cInBuffer, iInLength, cInBuffer.Length - iInLength);
+                    int iReadLength = myStream.Read(cInBuffer, iInLength, cInBuffer.Length - iInLength);
+                    // 0 bytes: the module closed the connection, or the frame is longer than the buffer.
+                    if (iReadLength == 0) throw new Exception("Modbus TCP connection closed or frame too long!");
+                    iInLength += iReadLength;
                 }
             }
             catch (System.Exception ex) {
@@ -462,7 +472,10 @@ namespace Zallevia.Communication {
             try {
                 // Reads until the whole frame announced by the length field is in the buffer.
                 while (iInLength < usProtocolDataUnitInLength) {
-                    iInLength += myStream.Read(cInBuffer, iInLength, cInBuffer.Length - iInLength);
+                    int iReadLength = myStream.Read(cInBuffer, iInLength, cInBuffer.Length - iInLength);
+                    // 0 bytes: the module closed the connection, or the frame is longer than the buffer.
+                    if (iReadLength == 0) throw new Exception("Modbus TCP connection closed or frame too long!");
+                    iInLength += iReadLength;
                 }
             }
             catch (System.Exception ex) {

@@ -55,11 +55,12 @@ namespace Zallevia.Communication{
 				}
 				
                 RS232.Open();
-                // Set only after Open succeeds. A failure is rethrown with the serial connect
-                // message.
+                // Set only after Open succeeds. A failure, after which the port is closed, clears
+                // it and is rethrown with the serial connect message.
                 IsConnected = true;
             }
             catch(Exception e) {
+                IsConnected = false;
                 throw new Exception("Failed to connect via RS232. " + e.Message);
             }
         }
