@@ -205,14 +205,14 @@ namespace Zallevia.Tests {
         }
 
         [Theory, InlineData(0x17), InlineData(0x04)]
-        public void ExchangeFailsWhenTheModuleClosesTheConnection(int function) {
+        public async Task ExchangeFailsWhenTheModuleClosesTheConnection(int function) {
             var device = ConnectToAModuleThatCloses(function == 0x17 ? 31 : 12);
             var exchange = Task.Run(() => {
                 if (function == 0x17) device.GetValueUint08(0x09, 0);
                 else device.FvReadInputRegisters0x04(0, 7, out _);
             });
 
-            Assert.Equal(0, Task.WaitAny(new[] { exchange }, 5000));
+            Assert.Same(exchange, await Task.WhenAny(exchange, Task.Delay(5000)));
             Assert.NotNull(exchange.Exception);
             Assert.False(device.IsConnected);
         }
