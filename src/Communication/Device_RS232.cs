@@ -94,7 +94,6 @@ namespace Zallevia.Communication{
             // once.
             int iPosReady = RecData.LastIndexOf(">");
             lock (_syncRoot) {
-                DateTime CurDataCountcord = System.DateTime.Now;
                 // Command text: example index 1, subindex 2 sends "RU64:I1S2", followed by a CR.
                 RS232.Write("RU64:" + "I" + index + "S" + subindex);
                 RS232.Write(new byte[] { 0xD }, 0, 1);
@@ -146,7 +145,6 @@ namespace Zallevia.Communication{
             // -1 here, so the loop reads at least once.
             int iPosReady = RecData.LastIndexOf(">");
             lock (_syncRoot) {
-                DateTime CurDataCountcord = System.DateTime.Now;
                 // Same framing as the 64-bit read, with "RU32". Values above UInt32 range fail in
                 // conversion and are reported as a read error.
                 RS232.Write("RU32:" + "I" + index + "S" + subindex);
@@ -189,7 +187,6 @@ namespace Zallevia.Communication{
             int iPosErrorStart = 0;
             int iPosReady = RecData.LastIndexOf(">");
             lock (_syncRoot) {
-                DateTime CurDataCountcord = System.DateTime.Now;
                 // Same framing as the 64-bit read, with "RU16".
                 RS232.Write("RU16:" + "I" + index + "S" + subindex);
                 RS232.Write(new byte[] { 0xD }, 0, 1);
@@ -273,12 +270,10 @@ namespace Zallevia.Communication{
             int iPosErrorStart = -1;
             int iPosReady = RecData.LastIndexOf(">");
             lock (_syncRoot) {
-                DateTime CurDataCountcord = System.DateTime.Now;
                 // Write command with the CR included. Example: index 1, subindex 2, value 5 gives
                 // "WU08:I1S2V5\r".
                 RS232.Write("WU08:" + "I" + index.ToString() + "S" + subindex.ToString() + "V" + value.ToString() + "\r");
 
-                DateTime CurDataCountcord1 = System.DateTime.Now;
                 DateTime oDateTime = System.DateTime.Now.AddMilliseconds(2000);
                 // Waits for the prompt under the same 2 s deadline; a timeout closes the port.
                 while (iPosReady < 0) {
@@ -313,11 +308,9 @@ namespace Zallevia.Communication{
             int iPosErrorStart = -1;
             int iPosReady = RecData.LastIndexOf(">");
             lock (_syncRoot) {
-                DateTime CurDataCountcord = System.DateTime.Now;
                 // Same framing as the 8-bit write, with "WU16".
                 RS232.Write("WU16:" + "I" + index.ToString() + "S" + subindex.ToString() + "V" + value.ToString() + "\r");
 
-                DateTime CurDataCountcord1 = System.DateTime.Now;
                 DateTime oDateTime = System.DateTime.Now.AddMilliseconds(2000);
                 while (iPosReady < 0) {
                     SubData = RS232.ReadExisting();
@@ -350,11 +343,9 @@ namespace Zallevia.Communication{
             int iPosErrorStart = -1;
             int iPosReady = RecData.LastIndexOf(">");
             lock (_syncRoot) {
-                DateTime CurDataCountcord = System.DateTime.Now;
                 // Same framing as the 8-bit write, with "WU32".
                 RS232.Write("WU32:" + "I" + index.ToString() + "S" + subindex.ToString() + "V" + value.ToString() + "\r");
 
-                DateTime CurDataCountcord1 = System.DateTime.Now;
                 DateTime oDateTime = System.DateTime.Now.AddMilliseconds(2000);
                 while (iPosReady < 0) {
                     SubData = RS232.ReadExisting();
@@ -387,11 +378,9 @@ namespace Zallevia.Communication{
             int iPosErrorStart = -1;
             int iPosReady = RecData.LastIndexOf(">");
             lock (_syncRoot) {
-                DateTime CurDataCountcord = System.DateTime.Now;
                 // Same framing as the 8-bit write, with "WU64".
                 RS232.Write("WU64:" + "I" + index.ToString() +  "S" + subindex.ToString() + "V" + value.ToString() + "\r");
 
-                DateTime CurDataCountcord1 = System.DateTime.Now;
                 DateTime oDateTime = System.DateTime.Now.AddMilliseconds(2000);
                 while (iPosReady < 0) {
                     SubData = RS232.ReadExisting();
