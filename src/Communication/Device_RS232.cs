@@ -89,7 +89,7 @@ namespace Zallevia.Communication{
         public override UInt64 GetValueUint64(UInt16 index, byte subindex) {
             string RecData = "";
             string SubData = "";
-            int iPosErrorStart = 0;
+            int iPosValueStart = 0;
             // LastIndexOf on an empty string gives -1, so the wait loop below always runs at least
             // once.
             int iPosReady = RecData.LastIndexOf(">");
@@ -114,13 +114,13 @@ namespace Zallevia.Communication{
                 }
 
                 // The value is the text after the last 'V'. Example: "...V1234\n\r>" gives "1234".
-                iPosErrorStart = RecData.LastIndexOf("V");
+                iPosValueStart = RecData.LastIndexOf("V");
                 try {
                     string strTemp;
                     // Handles a 'V' that appears after the prompt; the value then runs to the end
                     // of the collected text.
-                    if (iPosReady < iPosErrorStart) strTemp = RecData.Substring(iPosErrorStart + 1, RecData.Length - iPosErrorStart - 1);
-                    else strTemp = RecData.Substring(iPosErrorStart + 1, iPosReady - iPosErrorStart - 1);
+                    if (iPosReady < iPosValueStart) strTemp = RecData.Substring(iPosValueStart + 1, RecData.Length - iPosValueStart - 1);
+                    else strTemp = RecData.Substring(iPosValueStart + 1, iPosReady - iPosValueStart - 1);
                     Monitor.PulseAll(_syncRoot);
                     return Convert.ToUInt64(strTemp);
                 }
@@ -141,7 +141,7 @@ namespace Zallevia.Communication{
         public override UInt32 GetValueUint32(UInt16 index, byte subindex) {
             string RecData = "";
             string SubData = "";
-            int iPosErrorStart = 0;
+            int iPosValueStart = 0;
             // -1 here, so the loop reads at least once.
             int iPosReady = RecData.LastIndexOf(">");
             lock (_syncRoot) {
@@ -161,11 +161,11 @@ namespace Zallevia.Communication{
                     }
                 }
 
-                iPosErrorStart = RecData.LastIndexOf("V");
+                iPosValueStart = RecData.LastIndexOf("V");
                 try {
                     string strTemp;
-                    if (iPosReady < iPosErrorStart) strTemp = RecData.Substring(iPosErrorStart + 1, RecData.Length - iPosErrorStart - 1);
-                    else strTemp = RecData.Substring(iPosErrorStart + 1, iPosReady - iPosErrorStart - 1);
+                    if (iPosReady < iPosValueStart) strTemp = RecData.Substring(iPosValueStart + 1, RecData.Length - iPosValueStart - 1);
+                    else strTemp = RecData.Substring(iPosValueStart + 1, iPosReady - iPosValueStart - 1);
                     Monitor.PulseAll(_syncRoot);
                     return Convert.ToUInt32(strTemp);
                 }
@@ -184,7 +184,7 @@ namespace Zallevia.Communication{
         public override UInt16 GetValueUint16(UInt16 index, byte subindex) {
             string RecData = "";
             string SubData = "";
-            int iPosErrorStart = 0;
+            int iPosValueStart = 0;
             int iPosReady = RecData.LastIndexOf(">");
             lock (_syncRoot) {
                 // Same framing as the 64-bit read, with "RU16".
@@ -202,11 +202,11 @@ namespace Zallevia.Communication{
                     }
                 }
 
-                iPosErrorStart = RecData.LastIndexOf("V");
+                iPosValueStart = RecData.LastIndexOf("V");
                 try {
                     string strTemp;
-                    if (iPosReady < iPosErrorStart) strTemp = RecData.Substring(iPosErrorStart + 1, RecData.Length - iPosErrorStart - 1);
-                    else strTemp = RecData.Substring(iPosErrorStart + 1, iPosReady - iPosErrorStart - 1);
+                    if (iPosReady < iPosValueStart) strTemp = RecData.Substring(iPosValueStart + 1, RecData.Length - iPosValueStart - 1);
+                    else strTemp = RecData.Substring(iPosValueStart + 1, iPosReady - iPosValueStart - 1);
                     Monitor.PulseAll(_syncRoot);
                     return Convert.ToUInt16(strTemp);
                 }
@@ -225,7 +225,7 @@ namespace Zallevia.Communication{
         public override byte GetValueUint08(UInt16 index, byte subindex) {
             string RecData = "";
             string SubData = "";
-            int iPosErrorStart = 0;
+            int iPosValueStart = 0;
             int iPosReady = RecData.LastIndexOf(">");
             lock (_syncRoot) {
                 // Same framing as the 64-bit read, with "RU08". Values above 255 fail in
@@ -244,11 +244,11 @@ namespace Zallevia.Communication{
                     }
                 }
 
-                iPosErrorStart = RecData.LastIndexOf("V");
+                iPosValueStart = RecData.LastIndexOf("V");
                 try {
                     string strTemp;
-                    if (iPosReady < iPosErrorStart) strTemp = RecData.Substring(iPosErrorStart + 1, RecData.Length - iPosErrorStart - 1);
-                    else strTemp = RecData.Substring(iPosErrorStart + 1, iPosReady - iPosErrorStart - 1);
+                    if (iPosReady < iPosValueStart) strTemp = RecData.Substring(iPosValueStart + 1, RecData.Length - iPosValueStart - 1);
+                    else strTemp = RecData.Substring(iPosValueStart + 1, iPosReady - iPosValueStart - 1);
                     Monitor.PulseAll(_syncRoot);
                     return Convert.ToByte(strTemp);
                 }
