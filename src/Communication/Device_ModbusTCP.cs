@@ -86,7 +86,7 @@ namespace Zallevia.Communication {
             while (true) {
                 // A fresh object for each reply, so every list entry has its own MAC address and
                 // connection information.
-                DeviceInNet aNewDevice = new DeviceInNet();;
+                DeviceInNet aNewDevice = new DeviceInNet();
                 try {
                     // Blocks until a datagram arrives or the receive timeout passes. A timeout
                     // throws, and that is the normal way the loop ends.
@@ -264,7 +264,7 @@ namespace Zallevia.Communication {
 
 
             // MBap header
-            cOutBuffer[iPositionTransactionIdentifierUpperByte] = (byte)(uiTransactionIdentifier >> (byte)8);
+            cOutBuffer[iPositionTransactionIdentifierUpperByte] = (byte)(uiTransactionIdentifier >> 8);
             cOutBuffer[iPositionTransactionIdentifierLowerByte] = (byte)(uiTransactionIdentifier & 0xFF);
             // Only the low length byte is set; 25 fits in one byte, and byte 4 stays 0.
             cOutBuffer[iPositionLengthFieldLowerByte] = cPduBytes;
@@ -320,7 +320,7 @@ namespace Zallevia.Communication {
             // Check Modbus TCP header
             iInLength = 0; // the data has been read out currently
                            //the elements consists a Modbus TCP length and an Unit ID, a Function code
-            uiResponseMinSize = 7;
+            uiResponseMinSize = iModbusHeaderLength;
             try {
                 while (iInLength < uiResponseMinSize) {
                     // One Read may return fewer bytes than asked for, so reading repeats until at
@@ -337,7 +337,7 @@ namespace Zallevia.Communication {
             }
 
             // Pdu Bytes in message
-            usProtocolDataUnitInLength = (UInt16)(6 + ((UInt16)cInBuffer[4] << 8) + ((UInt16)cInBuffer[5] & 0x00FF));
+            usProtocolDataUnitInLength = (UInt16)(iPositionUnitIdentifier + (cInBuffer[iPositionLengthFieldUpperByte] << 8) + cInBuffer[iPositionLengthFieldLowerByte]);
 
 
             //Check Modbus TCP ProtocolDataUnit
@@ -359,7 +359,7 @@ namespace Zallevia.Communication {
             // The response must echo function 0x17. A different code, for example a Modbus
             // exception response, is treated as a protocol error.
             if (iInLength >= iModbusHeaderPlusFunctionCodeLength && cInBuffer[iPositionFunctionCode] == cFunctionCode) {
-                if (iInLength < 7 + 2)
+                if (iInLength < iModbusHeaderLength + 2)
                     throw new Exception("Modbus TCP protocoll error!");
             }
             else {
@@ -423,7 +423,7 @@ namespace Zallevia.Communication {
             }
 
             // Modbus TCP header
-            cOutBuffer[iPositionTransactionIdentifierUpperByte] = (byte)(uiTransactionIdentifier >> (byte)8);
+            cOutBuffer[iPositionTransactionIdentifierUpperByte] = (byte)(uiTransactionIdentifier >> 8);
             cOutBuffer[iPositionTransactionIdentifierLowerByte] = (byte)(uiTransactionIdentifier & 0xFF);
             cOutBuffer[iPositionLengthFieldLowerByte] = cPduBytes;
             // Modbus TCP unit ID and function code
@@ -450,7 +450,7 @@ namespace Zallevia.Communication {
             iInLength = 0; // the data has been read out currently
             // 7 bytes cover the header up to the unit id, the same minimum as in the 0x17
             // exchange.
-            uint uiResponseMinSize = iPositionFunctionCode;
+            uint uiResponseMinSize = iModbusHeaderLength;
 
             try {
                 while (iInLength < uiResponseMinSize) {
@@ -466,7 +466,7 @@ namespace Zallevia.Communication {
             }
 
             // Pdu Bytes in message
-            usProtocolDataUnitInLength = (UInt16)(6 + ((UInt16)cInBuffer[4] << 8) + ((UInt16)cInBuffer[5] & 0x00FF));
+            usProtocolDataUnitInLength = (UInt16)(iPositionUnitIdentifier + (cInBuffer[iPositionLengthFieldUpperByte] << 8) + cInBuffer[iPositionLengthFieldLowerByte]);
 
             //Check Modbus TCP Protocol Data Unit
             try {
@@ -486,7 +486,7 @@ namespace Zallevia.Communication {
 
             // The response must echo function 0x04; anything else is treated as a protocol error.
             if (iInLength >= iModbusHeaderPlusFunctionCodeLength && cInBuffer[iPositionFunctionCode] == cFunctionCode) {
-                if (iInLength < 7 + 2)
+                if (iInLength < iModbusHeaderLength + 2)
                     throw new Exception("Modbus TCP protocoll error!");
             }
             else {
