@@ -96,14 +96,14 @@ namespace Zallevia
             /// two callers setting different valves at the same time keep both changes. Valve n
             /// maps to bit n-1, so Valve5 uses mask 16.
             /// </summary>
-            public bool Bit00_Valve1  { get { return ((byte)ConnectedValves & 1)>0;} set { lock (Communication.Device_RS232._syncRoot) { if (value == true)ConnectedValves |= Zallevia.ConnectedValves.Bit00_V1; else ConnectedValves &= ~Zallevia.ConnectedValves.Bit00_V1;} } }
-            public bool Bit01_Valve2  { get { return ((byte)ConnectedValves & 2)>0;} set { lock (Communication.Device_RS232._syncRoot) { if (value == true)ConnectedValves |= Zallevia.ConnectedValves.Bit01_V2; else ConnectedValves &= ~Zallevia.ConnectedValves.Bit01_V2;} } }
-            public bool Bit02_Valve3  { get { return ((byte)ConnectedValves & 4)>0;} set { lock (Communication.Device_RS232._syncRoot) { if (value == true)ConnectedValves |= Zallevia.ConnectedValves.Bit02_V3; else ConnectedValves &= ~Zallevia.ConnectedValves.Bit02_V3;} } }
-            public bool Bit03_Valve4  { get { return ((byte)ConnectedValves & 8)>0;} set { lock (Communication.Device_RS232._syncRoot) { if (value == true)ConnectedValves |= Zallevia.ConnectedValves.Bit03_V4; else ConnectedValves &= ~Zallevia.ConnectedValves.Bit03_V4;} } }
-            public bool Bit04_Valve5  { get { return ((byte)ConnectedValves &16)>0;} set { lock (Communication.Device_RS232._syncRoot) { if (value == true)ConnectedValves |= Zallevia.ConnectedValves.Bit04_V5; else ConnectedValves &= ~Zallevia.ConnectedValves.Bit04_V5;} } }
-            public bool Bit05_Valve6  { get { return ((byte)ConnectedValves &32)>0;} set { lock (Communication.Device_RS232._syncRoot) { if (value == true)ConnectedValves |= Zallevia.ConnectedValves.Bit05_V6; else ConnectedValves &= ~Zallevia.ConnectedValves.Bit05_V6;} } }
-            public bool Bit06_Valve7  { get { return ((byte)ConnectedValves &64)>0;} set { lock (Communication.Device_RS232._syncRoot) { if (value == true)ConnectedValves |= Zallevia.ConnectedValves.Bit06_V7; else ConnectedValves &= ~Zallevia.ConnectedValves.Bit06_V7;} } }
-            public bool Bit07_Valve8  { get { return ((byte)ConnectedValves &128)>0;} set { lock (Communication.Device_RS232._syncRoot) { if (value == true)ConnectedValves |= Zallevia.ConnectedValves.Bit07_V8; else ConnectedValves &= ~Zallevia.ConnectedValves.Bit07_V8;} } }
+            public bool Bit00_Valve1  { get { return (ConnectedValves & Zallevia.ConnectedValves.Bit00_V1) != 0;} set { lock (Communication.Device_RS232._syncRoot) { if (value == true)ConnectedValves |= Zallevia.ConnectedValves.Bit00_V1; else ConnectedValves &= ~Zallevia.ConnectedValves.Bit00_V1;} } }
+            public bool Bit01_Valve2  { get { return (ConnectedValves & Zallevia.ConnectedValves.Bit01_V2) != 0;} set { lock (Communication.Device_RS232._syncRoot) { if (value == true)ConnectedValves |= Zallevia.ConnectedValves.Bit01_V2; else ConnectedValves &= ~Zallevia.ConnectedValves.Bit01_V2;} } }
+            public bool Bit02_Valve3  { get { return (ConnectedValves & Zallevia.ConnectedValves.Bit02_V3) != 0;} set { lock (Communication.Device_RS232._syncRoot) { if (value == true)ConnectedValves |= Zallevia.ConnectedValves.Bit02_V3; else ConnectedValves &= ~Zallevia.ConnectedValves.Bit02_V3;} } }
+            public bool Bit03_Valve4  { get { return (ConnectedValves & Zallevia.ConnectedValves.Bit03_V4) != 0;} set { lock (Communication.Device_RS232._syncRoot) { if (value == true)ConnectedValves |= Zallevia.ConnectedValves.Bit03_V4; else ConnectedValves &= ~Zallevia.ConnectedValves.Bit03_V4;} } }
+            public bool Bit04_Valve5  { get { return (ConnectedValves & Zallevia.ConnectedValves.Bit04_V5) != 0;} set { lock (Communication.Device_RS232._syncRoot) { if (value == true)ConnectedValves |= Zallevia.ConnectedValves.Bit04_V5; else ConnectedValves &= ~Zallevia.ConnectedValves.Bit04_V5;} } }
+            public bool Bit05_Valve6  { get { return (ConnectedValves & Zallevia.ConnectedValves.Bit05_V6) != 0;} set { lock (Communication.Device_RS232._syncRoot) { if (value == true)ConnectedValves |= Zallevia.ConnectedValves.Bit05_V6; else ConnectedValves &= ~Zallevia.ConnectedValves.Bit05_V6;} } }
+            public bool Bit06_Valve7  { get { return (ConnectedValves & Zallevia.ConnectedValves.Bit06_V7) != 0;} set { lock (Communication.Device_RS232._syncRoot) { if (value == true)ConnectedValves |= Zallevia.ConnectedValves.Bit06_V7; else ConnectedValves &= ~Zallevia.ConnectedValves.Bit06_V7;} } }
+            public bool Bit07_Valve8  { get { return (ConnectedValves & Zallevia.ConnectedValves.Bit07_V8) != 0;} set { lock (Communication.Device_RS232._syncRoot) { if (value == true)ConnectedValves |= Zallevia.ConnectedValves.Bit07_V8; else ConnectedValves &= ~Zallevia.ConnectedValves.Bit07_V8;} } }
 
             private ConnectedValves _ConnectedValves;
             /// <summary>
@@ -296,7 +296,7 @@ namespace Zallevia
            if (_objectDevice.GetType() == typeof(Communication.Device_RS232))
            {
                Zallevia.Communication.Device_RS232 myDevice = (Communication.Device_RS232)_objectDevice;
-               myDevice.RS232_Connect(Portname, Baudrate, DataBits,(byte) Parity,StopBits);
+               myDevice.RS232_Connect(Portname, Baudrate, DataBits, Parity,StopBits);
            }
            else
            {
